@@ -7,7 +7,6 @@ using Windows.ApplicationModel.Core;
 using Windows.Devices.Enumeration;
 using Windows.Devices.SerialCommunication;
 using Windows.Storage.Streams;
-using Windows.System;
 using Windows.UI.Core;
 
 namespace WinUsbRC
@@ -16,7 +15,7 @@ namespace WinUsbRC
     /// Communicate with the USB RC receiver using the Serial API.
     /// This class can be used as a singleton object.
     /// </summary>
-    internal sealed class UsbSerialClient : IUSBClass
+    public sealed class UsbSerialClient : IUSBClass
     {
         /// <summary>
         /// Created lazily by Current and never reset, so every caller shares one instance and its
@@ -304,8 +303,9 @@ namespace WinUsbRC
                 finally
                 {
                     // Any exit, including an exception from a disposed reader, marks the loop as
-                    // stopped.
-                    backgroundReadStarted = false;
+                    // stopped; a loop that only started after its disconnect leaves the flag of
+                    // a later connection alone.
+                    if (reader == dataReader) backgroundReadStarted = false;
                 }
             });
         }
