@@ -195,8 +195,11 @@ namespace WinUsbRC
                 }
                 catch (Exception e)
                 {
-                    // If any step throws, the device is still marked disconnected so a later
-                    // connect is not refused.
+                    // If any step throws, the writer and device are still released and the device
+                    // is marked disconnected so a later connect is not refused.
+                    dataWriter?.Dispose();
+                    dataWriter = null;
+                    device.Dispose();
                     device = null;
                     return new WinUsbRC.Result
                     {
@@ -225,16 +228,29 @@ namespace WinUsbRC
                 };
             }
 
-            // One newline is appended, so a message of length n is sent as n + 1 characters, e.g.
-            // "ping" goes out as 5 bytes under UTF-8.
-            dataWriter.WriteString($"{data}\n");
-            await dataWriter.StoreAsync();
-
-            return new WinUsbRC.Result
+            try
             {
-                Status = Status.Success,
-                Payload = $"{data.Length} bytes written"
-            };
+                // One newline is appended, so a message of length n is sent as n + 1 characters,
+                // e.g. "ping" goes out as 5 bytes under UTF-8.
+                dataWriter.WriteString($"{data}\n");
+                await dataWriter.StoreAsync();
+
+                return new WinUsbRC.Result
+                {
+                    Status = Status.Success,
+                    Payload = $"{data.Length} bytes written"
+                };
+            }
+            catch (Exception e)
+            {
+                // A disconnect on another thread, such as a removal, can release the writer
+                // after the check above.
+                return new WinUsbRC.Result
+                {
+                    Status = Status.Error,
+                    Payload = e.Message
+                };
+            }
         }
 
         // Starts a continuous read loop in the background and passes each
@@ -355,13 +371,25 @@ namespace WinUsbRC
                 };
             }
 
+            SerialDevice newDevice = null;
             try
             {
                 // FromIdAsync returns null instead of throwing when the device cannot be opened,
                 // so the access status below explains the failure.
-                var newDevice = await SerialDevice.FromIdAsync(deviceInfo.Id);
+                newDevice = await SerialDevice.FromIdAsync(deviceInfo.Id);
                 lock (deviceLock)
                 {
+                    // Another connect that overlapped this one may have finished first.
+                    if (device != null)
+                    {
+                        newDevice?.Dispose();
+                        return new WinUsbRC.Result
+                        {
+                            Status = Status.Error,
+                            Payload = "Other device is open."
+                        };
+                    }
+
                     device = newDevice;
                     if (device != null)
                     {
@@ -432,8 +460,10 @@ namespace WinUsbRC
             }
             catch (Exception e)
             {
-                // Runs outside deviceLock.
-                device = null;
+                // Runs outside deviceLock. The device this call opened is released, and one that
+                // another connect opened stays connected.
+                newDevice?.Dispose();
+                if (device == newDevice) device = null;
                 return new WinUsbRC.Result
                 {
                     Status = Status.Error,

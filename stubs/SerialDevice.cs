@@ -38,13 +38,17 @@ namespace Windows.Devices.SerialCommunication
         }
 
         /// <summary>
-        /// Opens the device, or gives null when it is not plugged in or is already open.
+        /// Opens the device in the background, as a real one is, so the caller's await yields; gives
+        /// null when it is not plugged in or is already open.
         /// </summary>
         public static Task<SerialDevice> FromIdAsync(string deviceId)
         {
-            StandInDevice receiver = StandInDevice.Find(deviceId);
-            InputStream inputStream = receiver?.Open();
-            return Task.FromResult(inputStream == null ? null : new SerialDevice(receiver, inputStream));
+            return Task.Run(() =>
+            {
+                StandInDevice receiver = StandInDevice.Find(deviceId);
+                InputStream inputStream = receiver?.Open();
+                return inputStream == null ? null : new SerialDevice(receiver, inputStream);
+            });
         }
 
         public void Dispose()

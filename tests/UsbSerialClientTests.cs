@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Stubs;
+using Windows.ApplicationModel.Core;
 using Windows.Devices.Enumeration;
+using Windows.UI.Core;
 using WinUsbRC;
 using Xunit;
 
@@ -62,7 +65,14 @@ namespace WinUsbRC.Tests
             Assert.Equal(Status.Error, second.Status);
             Assert.Equal("Other device is open.", second.Payload);
 
+            // Of two connects made at once one connects, and the other's device is released.
             client.DisconnectDevice();
+            var first = client.ConnectToDevice(list["Port: COM3"]);
+            var overlapping = client.ConnectToDevice(list["Port: COM4"]);
+            Assert.Equal(new[] { "Connected", "Other device is open." }, new[] { (await first).Payload, (await overlapping).Payload }.OrderBy(p => p));
+            client.DisconnectDevice();
+            Assert.Equal(2, (await client.GetDeviceList()).Count);
+
             com4.Unplug();
             Result unplugged = await client.ConnectToDevice(list["Port: COM4"]);
             Assert.Equal(Status.Error, unplugged.Status);
@@ -139,6 +149,20 @@ namespace WinUsbRC.Tests
             client.RegisterReadCallback(payload => line.TrySetResult(payload));
             com3.Send("CH1 1500\n");
             Assert.Equal("CH1 1500", await line.Task.WaitAsync(Timeout));
+
+            // The old loop still waits on the busy UI thread while the app reconnects.
+            var uiFree = new SemaphoreSlim(0);
+            _ = CoreApplication.MainView.CoreWindow.Dispatcher.RunAsync(CoreDispatcherPriority.High, () => uiFree.Wait());
+            com3.Send("CH2 1200\n");
+            await Task.Delay(300);
+            client.DisconnectDevice();
+            await connect(com3);
+            var later = new TaskCompletionSource<string>();
+            client.RegisterReadCallback(payload => { if (payload == "CH3 1000") later.TrySetResult(payload); });
+            uiFree.Release();
+            await Task.Delay(300);
+            com3.Send("CH3 1000\n");
+            Assert.Equal("CH3 1000", await later.Task.WaitAsync(Timeout));
         }
     }
 }
