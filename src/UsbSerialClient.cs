@@ -279,18 +279,18 @@ namespace WinUsbRC
                             uint bytesReadTotal = await reader.LoadAsync(1);
                             if (bytesReadTotal != 0)
                             {
-                                int bytesRead = reader.ReadByte();
+                                int receivedByte = reader.ReadByte();
 
                                 // the line is complete
-                                if (bytesRead == 10) break;
+                                if (receivedByte == 10) break;
 
                                 // skip the carriage return
-                                if (bytesRead == 13) continue;
+                                if (receivedByte == 13) continue;
 
                                 // Each byte becomes its own char, so only single-byte characters
                                 // come through unchanged; a multi-byte UTF-8 character is split
                                 // into several chars.
-                                response += Convert.ToChar(bytesRead).ToString();
+                                response += Convert.ToChar(receivedByte).ToString();
                             }
                         }
 
