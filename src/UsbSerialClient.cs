@@ -306,11 +306,7 @@ namespace WinUsbRC
                             {
                                 lock (readCallbackLock)
                                 {
-                                    var cb = readCallback;
-                                    if (cb != null)
-                                    {
-                                        cb(response);
-                                    }
+                                    readCallback?.Invoke(response);
                                 }
                             }
                         );
